@@ -171,6 +171,7 @@ namespace ADeLe
             //Start a task which updates the UI to reflect changes in the directory from external sources
             //This has to happen after IsElevated is initialized
             Task.Factory.StartNew(DirectoryWatcher);
+            RaisePropertyChanged(null);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
