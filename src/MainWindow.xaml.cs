@@ -207,10 +207,7 @@ namespace ADeLe
 
         private void WorkTask(string command)
         {
-            if (workerActive)
-                throw new Exception("Cannot run two workers at the same time");
-
-            workerActive = true;
+            //workerActive is claimed under the queue's lock by whoever starts this worker
             Message = "";   //Empty out any previous messages
             RaisePropertyChanged("Message");
 
@@ -250,17 +247,24 @@ namespace ADeLe
                 Message = "Error: " + command;
                 MessageColor = "Red";
             }
-            QueueLength = commandQueue.Count > 0 ? commandQueue.Count.ToString() : "";
-            workerActive = false; //This has to go after setting to Success/Error or else the workerIndicator won't reflect that state properly
+            string nextCommand = null;
+            lock (commandQueue)
+            {
+                QueueLength = commandQueue.Count > 0 ? commandQueue.Count.ToString() : "";
+                if (commandQueue.Count > 0)
+                    nextCommand = commandQueue.Dequeue();   //The worker stays claimed for the next command
+                else
+                    workerActive = false; //This has to go after setting to Success/Error or else the workerIndicator won't reflect that state properly
+            }
 
             RaisePropertyChanged("Message");
             RaisePropertyChanged("MessageColor");
             RaisePropertyChanged("StatusImageGif");
             RaisePropertyChanged("QueueLength");
 
-            if (commandQueue.Count > 0)
+            if (nextCommand != null)
             {
-                Task.Factory.StartNew(() => WorkTask(commandQueue.Dequeue()));
+                Task.Factory.StartNew(() => WorkTask(nextCommand));
             }
         }
 
@@ -438,15 +442,19 @@ namespace ADeLe
                 //Check if the user actually selected a meaningful path
                 if (command != null)
                 {
-                    commandQueue.Enqueue(command);
-
-                    QueueLength = (commandQueue.Count + ((workerActive) ? 1 : 0)).ToString();
-                    RaisePropertyChanged("QueueLength");
-
-                    if (!workerActive)
+                    lock (commandQueue)
                     {
-                        String nextCommand = commandQueue.Dequeue();
-                        Task.Factory.StartNew(() => WorkTask(nextCommand));
+                        commandQueue.Enqueue(command);
+
+                        QueueLength = (commandQueue.Count + ((workerActive) ? 1 : 0)).ToString();
+                        RaisePropertyChanged("QueueLength");
+
+                        if (!workerActive)
+                        {
+                            workerActive = true;
+                            String nextCommand = commandQueue.Dequeue();
+                            Task.Factory.StartNew(() => WorkTask(nextCommand));
+                        }
                     }
                 }
                 else if (explore != null)
