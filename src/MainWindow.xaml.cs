@@ -151,8 +151,8 @@ namespace ADeLe
             commandQueue = new Queue<string>();
 
             //See if we are running as administrators
-            WindowsPrincipal pricipal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-            IsElevated = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
+            WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+            IsElevated = principal.IsInRole(WindowsBuiltInRole.Administrator);
 
             if (!IsElevated)
             {
@@ -178,11 +178,11 @@ namespace ADeLe
         private void UpdateUI()
         {
             //Save the state of the UI
-            var e = System.Windows.Input.FocusManager.GetFocusedElement(this);
+            var focusedElement = System.Windows.Input.FocusManager.GetFocusedElement(this);
             int selectedRow = appDirectories.SelectedIndex;
             org.CopyToUI();
             appDirectories.SelectedIndex = selectedRow;
-            if (e != null)
+            if (focusedElement != null)
             {
                 appDirectories.Focus();
             }
@@ -431,10 +431,10 @@ namespace ADeLe
                         }
                         else    //otherwise, build a list of options as a context menu
                         {
-                            TextBlock stack = (link.Parent as TextBlock);
+                            TextBlock textBlock = (link.Parent as TextBlock);
 
-                            BuildContextMenu(stack.ContextMenu, app);
-                            stack.ContextMenu.IsOpen = true;
+                            BuildContextMenu(textBlock.ContextMenu, app);
+                            textBlock.ContextMenu.IsOpen = true;
                         }
                         break;
                 }
@@ -595,8 +595,8 @@ namespace ADeLe
         private void LaunchMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
         {
             //Populate the context menu with the app's shortcuts when it is opened by a right-click on the column
-            System.Windows.Controls.TextBlock stack = sender as System.Windows.Controls.TextBlock;
-            BuildContextMenu(stack.ContextMenu, stack.DataContext as AppVApplicationInfo);
+            System.Windows.Controls.TextBlock textBlock = sender as System.Windows.Controls.TextBlock;
+            BuildContextMenu(textBlock.ContextMenu, textBlock.DataContext as AppVApplicationInfo);
         }
 
         private void CopyExecute(object sender, ExecutedRoutedEventArgs e)
