@@ -271,12 +271,10 @@ namespace ADeLe
         private void WindowInitialized(object sender, EventArgs e)
         {
             //Recall the window size for the user's settings_file environment
-            Size size = ApplicationSettings.WindowSize;
             this.Width = ApplicationSettings.WindowSize.Width;
             this.Height = ApplicationSettings.WindowSize.Height;
 
             //Same for the application's location
-            Point location = ApplicationSettings.WindowLocation;
             this.Left = ApplicationSettings.WindowLocation.X;
             this.Top = ApplicationSettings.WindowLocation.Y;
 
