@@ -211,7 +211,7 @@ namespace ADeLe
             Message = "";   //Empty out any previous messages
             RaisePropertyChanged("Message");
 
-            //Debuggin
+            //Debugging
             ConsoleText = "> " + command;
 
             Process process = new Process();
@@ -270,7 +270,7 @@ namespace ADeLe
 
         private void WindowInitialized(object sender, EventArgs e)
         {
-            //Recall the window size for the user's settings_file environment
+            //Recall the window size from the user's settings file
             this.Width = ApplicationSettings.WindowSize.Width;
             this.Height = ApplicationSettings.WindowSize.Height;
 
@@ -288,7 +288,7 @@ namespace ADeLe
 
         private void WindowClosing(object sender, CancelEventArgs e)
         {
-            //Save the window size using the user's settings_file environment
+            //Save the window size in the user's settings file
             if (this.WindowState == WindowState.Normal)
                 ApplicationSettings.WindowSize = new Size(this.Width, this.Height);
             else
